@@ -14,6 +14,7 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 
 namespace Lansavel {
 public sealed class FullTunnelProcess : IProxyCore, IDisposable {
@@ -240,6 +241,93 @@ public sealed class FullTunnelProcess : IProxyCore, IDisposable {
         }
         // Reached only when every service failed or returned something that was not an IP address.
         throw new SafeError("Не удалось подтвердить HTTPS через полный туннель.", "egress_failed");
+    }
+}
+public sealed class RoutingService {
+    public RoutingService(string id, string name, params string[] domains) { Id = id; Name = name; Domains = domains; }
+    public string Id { get; private set; }
+    public string Name { get; private set; }
+    // Domain suffixes that go through the proxy when the service is chosen alone.
+    public string[] Domains { get; private set; }
+}
+public static class RoutingCatalog {
+    public static readonly RoutingService[] Services = {
+        new RoutingService("youtube", "YouTube", "youtube.com", "youtu.be", "googlevideo.com", "ytimg.com", "ggpht.com", "youtube-nocookie.com"),
+        new RoutingService("instagram", "Instagram", "instagram.com", "cdninstagram.com", "fbcdn.net"),
+        new RoutingService("facebook", "Facebook", "facebook.com", "fb.com", "facebook.net", "fbcdn.net", "messenger.com"),
+        new RoutingService("x", "X", "x.com", "twitter.com", "twimg.com", "t.co"),
+        new RoutingService("discord", "Discord", "discord.com", "discord.gg", "discordapp.com", "discordapp.net", "discord.media"),
+        new RoutingService("chatgpt", "ChatGPT", "chatgpt.com", "openai.com", "oaistatic.com", "oaiusercontent.com")
+    };
+}
+public sealed class RoutingSelection {
+    public RoutingSelection() { Full = true; Services = new HashSet<string>(); }
+    public bool Full { get; private set; }
+    public HashSet<string> Services { get; private set; }
+    public bool HasSelection { get { return Full || Services.Count > 0; } }
+    static string FilePath {
+        get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Lansavel", "routing.json"); }
+    }
+    // The whole internet and single services exclude each other: turning one on clears the other.
+    public void Set(string id, bool on) {
+        if (id == "full") { Full = on; if (on) Services.Clear(); return; }
+        if (!RoutingCatalog.Services.Any(s => s.Id == id)) throw new ArgumentException("Unknown routing service: " + id, "id");
+        if (on) { Services.Add(id); Full = false; } else Services.Remove(id);
+    }
+    public RoutingSelection Copy() {
+        RoutingSelection copy = new RoutingSelection { Full = Full };
+        copy.Services.UnionWith(Services);
+        return copy;
+    }
+    // A missing or unreadable file gives the default, and ids no longer in the catalog are dropped.
+    public static RoutingSelection Load() {
+        try {
+            IDictionary<string, object> saved = (IDictionary<string, object>)new JavaScriptSerializer().DeserializeObject(File.ReadAllText(FilePath));
+            RoutingSelection loaded = new RoutingSelection { Full = (bool)saved["full"] };
+            foreach (object id in (System.Collections.IEnumerable)saved["services"])
+                if (RoutingCatalog.Services.Any(s => s.Id == (string)id)) loaded.Services.Add((string)id);
+            return loaded;
+        } catch (Exception) { return new RoutingSelection(); }
+    }
+    public void Save() {
+        Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+        File.WriteAllText(FilePath, new JavaScriptSerializer().Serialize(new { full = Full, services = Services.ToArray() }));
+    }
+}
+public static class FullTunnelConfig {
+    public static string Create(Node node, int socksPort, string interfaceName, RoutingSelection routing) {
+        if (!routing.HasSelection) throw new SafeError("Выберите весь интернет или хотя бы один сервис.", "routing_empty");
+        IPAddress hostAddress;
+        // The core and its server always go direct, or the tunnel would loop back into itself.
+        List<object> rules = new List<object> {
+            new { action = "sniff" },
+            new { protocol = "dns", action = "hijack-dns" },
+            new { process_name = new[] { "xray.exe" }, outbound = "direct" },
+            IPAddress.TryParse(node.Host, out hostAddress) ? (object)new { ip_cidr = new[] { node.Host }, outbound = "direct" } : new { domain = new[] { node.Host }, outbound = "direct" }
+        };
+        string[] domains = RoutingCatalog.Services.Where(s => routing.Services.Contains(s.Id)).SelectMany(s => s.Domains).Distinct().ToArray();
+        if (domains.Length > 0) rules.Add(new { domain_suffix = domains, outbound = "proxy" });
+        return new JavaScriptSerializer().Serialize(new {
+            log = new { level = "warn" },
+            // DNS goes through the proxy in both modes; only the server's own name is resolved
+            // locally, so the core can reach it.
+            dns = new {
+                servers = new object[] {
+                    new { type = "tcp", tag = "remote", server = "1.1.1.1", detour = "proxy" },
+                    new { type = "local", tag = "local" }
+                },
+                rules = new[] { new { domain = new[] { node.Host }, server = "local" } },
+                final = "remote"
+            },
+            inbounds = new[] {
+                new { type = "tun", tag = "tun-in", interface_name = interfaceName, address = new[] { "172.31.253.1/30" }, auto_route = true, strict_route = true }
+            },
+            outbounds = new object[] {
+                new { type = "socks", tag = "proxy", server = "127.0.0.1", server_port = socksPort, version = "5" },
+                new { type = "direct", tag = "direct" }
+            },
+            route = new { rules = rules, auto_detect_interface = true, final = routing.Full ? "proxy" : "direct" }
+        });
     }
 }
 }

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
@@ -424,5 +427,214 @@ namespace Lansavel
             public CancellationTokenSource Cancel;
             public string ExitIp;
         }
+    }
+
+    public sealed class Node
+    {
+        public string Name { get; set; }
+        public string Host { get; set; }
+        public int Port { get; set; }
+        public string Id { get; set; }
+        public string Key { get; set; }
+        public string Sni { get; set; }
+        public string ShortId { get; set; }
+
+        public override string ToString() { return Name; }
+    }
+
+    public sealed class Feed
+    {
+        public DateTimeOffset Expires { get; set; }
+        public List<Node> Nodes { get; set; }
+    }
+
+    public sealed class SafeError : Exception
+    {
+        public SafeError(string message) : base(message) { }
+        public SafeError(string message, string code) : base(message) { Code = code; }
+
+        public string Code { get; private set; }
+    }
+
+    public static class Subscriptions
+    {
+        public static async Task<Feed> Fetch(string link)
+        {
+            if (string.IsNullOrWhiteSpace(link)) throw new SafeError("Вставьте ссылку доступа из личного кабинета.");
+            Uri uri;
+            if (!Uri.TryCreate(link, UriKind.Absolute, out uri) || uri.Scheme != Uri.UriSchemeHttps)
+                throw new SafeError("Ссылка доступа должна начинаться с https://. Скопируйте её из личного кабинета.");
+            string body;
+            try
+            {
+                using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(20) })
+                using (var response = await client.GetAsync(uri))
+                {
+                    if (!response.IsSuccessStatusCode) throw new SafeError("Сервер не выдал подписку по этой ссылке. Проверьте её в личном кабинете.");
+                    body = await response.Content.ReadAsStringAsync();
+                }
+            }
+            catch (HttpRequestException) { throw new SafeError("Не удалось связаться с сервером подписки. Проверьте интернет."); }
+            catch (OperationCanceledException) { throw new SafeError("Сервер подписки не ответил вовремя. Попробуйте ещё раз."); }
+            Feed feed;
+            try
+            {
+                var root = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(body);
+                feed = new Feed { Expires = DateTimeOffset.Parse((string)root["expires"], CultureInfo.InvariantCulture), Nodes = new List<Node>() };
+                foreach (Dictionary<string, object> item in (object[])root["nodes"])
+                {
+                    var node = new Node
+                    {
+                        Name = (string)item["name"], Host = (string)item["host"], Port = (int)item["port"], Id = (string)item["id"],
+                        Key = (string)item["key"], Sni = (string)item["sni"], ShortId = (string)item["shortId"]
+                    };
+                    if (node.Port < 1 || node.Port > 65535) throw new FormatException("port");
+                    feed.Nodes.Add(node);
+                }
+            }
+            catch (Exception) { throw new SafeError("Подписка повреждена. Обновите ссылку в личном кабинете."); }
+            // The window shows and connects Nodes[0] by default, so an empty list is refused here.
+            if (feed.Nodes.Count == 0) throw new SafeError("В подписке нет доступных серверов.");
+            return feed;
+        }
+    }
+
+    /// <summary>
+    /// Keeps the access link encrypted for the current Windows user. A ticket taken before an
+    /// operation can only write while no CancelPending has happened since.
+    /// </summary>
+    public sealed class AccessStore
+    {
+        private readonly object gate = new object();
+        private long ticket;
+
+        private static string FilePath
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lansavel", "access.bin"); }
+        }
+
+        public long Ticket() { lock (gate) return ticket; }
+
+        public void CancelPending() { lock (gate) ticket++; }
+
+        public string Read()
+        {
+            try
+            {
+                if (!File.Exists(FilePath)) return null;
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(FilePath), null, DataProtectionScope.CurrentUser));
+            }
+            catch (Exception error) when (error is IOException || error is UnauthorizedAccessException || error is CryptographicException)
+            {
+                throw new SafeError("Не удалось открыть сохранённый доступ. Добавьте ссылку заново.");
+            }
+        }
+
+        public bool Save(string link, long ticket)
+        {
+            lock (gate)
+            {
+                if (ticket < this.ticket) return false;
+                try
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+                    File.WriteAllBytes(FilePath, ProtectedData.Protect(Encoding.UTF8.GetBytes(link), null, DataProtectionScope.CurrentUser));
+                    return true;
+                }
+                catch (Exception error) when (error is IOException || error is UnauthorizedAccessException || error is CryptographicException)
+                {
+                    throw new SafeError("Не удалось сохранить доступ на этом компьютере.");
+                }
+            }
+        }
+
+        public void Clear() { File.Delete(FilePath); }
+    }
+
+    public static class XrayConfig
+    {
+        public static string Create(Node node, int port)
+        {
+            return new JavaScriptSerializer().Serialize(new
+            {
+                log = new { loglevel = "warning" },
+                inbounds = new[] { new { listen = "127.0.0.1", port = port, protocol = "socks", settings = new { auth = "noauth", udp = true } } },
+                outbounds = new[]
+                {
+                    new
+                    {
+                        protocol = "vless",
+                        settings = new { vnext = new[] { new { address = node.Host, port = node.Port, users = new[] { new { id = node.Id, encryption = "none", flow = "xtls-rprx-vision" } } } } },
+                        streamSettings = new
+                        {
+                            network = "tcp", security = "reality",
+                            realitySettings = new { serverName = node.Sni, publicKey = node.Key, shortId = node.ShortId, fingerprint = "chrome" }
+                        }
+                    }
+                }
+            });
+        }
+    }
+
+    /// <summary>
+    /// A Windows job object that kills its child when the job handle closes, so the child never
+    /// outlives the app.
+    /// </summary>
+    public sealed class ChildJob : IDisposable
+    {
+        private const int ExtendedLimitInformation = 9;
+        private const uint KillOnJobClose = 0x2000;
+        private IntPtr handle;
+
+        public ChildJob(Process process)
+        {
+            handle = CreateJobObject(IntPtr.Zero, null);
+            if (handle == IntPtr.Zero) throw new Win32Exception();
+            var limits = new ExtendedLimits();
+            limits.Basic.LimitFlags = KillOnJobClose;
+            if (!SetInformationJobObject(handle, ExtendedLimitInformation, ref limits, Marshal.SizeOf(typeof(ExtendedLimits))) || !AssignProcessToJobObject(handle, process.Handle))
+            {
+                var error = new Win32Exception();
+                Dispose();
+                throw error;
+            }
+        }
+
+        public void Dispose()
+        {
+            IntPtr closing = Interlocked.Exchange(ref handle, IntPtr.Zero);
+            if (closing != IntPtr.Zero) CloseHandle(closing);
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct BasicLimits
+        {
+            public long PerProcessUserTimeLimit, PerJobUserTimeLimit;
+            public uint LimitFlags;
+            public UIntPtr MinimumWorkingSetSize, MaximumWorkingSetSize;
+            public uint ActiveProcessLimit;
+            public UIntPtr Affinity;
+            public uint PriorityClass, SchedulingClass;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct ExtendedLimits
+        {
+            public BasicLimits Basic;
+            public ulong ReadOperationCount, WriteOperationCount, OtherOperationCount, ReadTransferCount, WriteTransferCount, OtherTransferCount;
+            public UIntPtr ProcessMemoryLimit, JobMemoryLimit, PeakProcessMemoryUsed, PeakJobMemoryUsed;
+        }
+
+        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        private static extern IntPtr CreateJobObject(IntPtr attributes, string name);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool SetInformationJobObject(IntPtr job, int infoClass, ref ExtendedLimits info, int length);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool AssignProcessToJobObject(IntPtr job, IntPtr process);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle(IntPtr handle);
     }
 }

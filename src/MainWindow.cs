@@ -155,6 +155,7 @@ namespace Lansavel {
             settings.Height = 40; Add(accessSettings, settings);
             Add(accessSettings, options);
             clear.Height = 40; Add(options, clear);
+            copyProxy.Height = 40; Add(options, copyProxy);
             options.Visible = false;
             advanced.AutoSize = true;
             advanced.AutoSizeMode = AutoSizeMode.GrowAndShrink;
@@ -532,6 +533,88 @@ namespace Lansavel {
             // feed.Nodes, or the selection will not show it.
             nodes.SelectedItem = choice ?? feed.Nodes[0];
             expiry.Text = "Действует до " + feed.Expires.ToLocalTime().ToString("dd.MM.yyyy HH:mm");
+        }
+    }
+
+    public static class Theme {
+        public static readonly Color Background = Color.FromArgb(6, 17, 29);
+        public static readonly Color Surface = Color.FromArgb(15, 33, 52);
+        public static readonly Color Text = Color.FromArgb(236, 243, 250);
+        public static readonly Color Muted = Color.FromArgb(138, 160, 184);
+        public static readonly Color Accent = Color.FromArgb(52, 204, 226);
+
+        public static Label Label(string text, float size, Color color, bool bold = false) {
+            return new Label {
+                Text = text,
+                AutoSize = true,
+                BackColor = Color.Transparent,
+                ForeColor = color,
+                Font = new Font("Segoe UI", size, bold ? FontStyle.Bold : FontStyle.Regular)
+            };
+        }
+    }
+
+    public sealed class LansavelButton : Button {
+        private bool primary;
+
+        public LansavelButton() {
+            FlatStyle = FlatStyle.Flat;
+            FlatAppearance.BorderSize = 0;
+            UseVisualStyleBackColor = false;
+            Cursor = Cursors.Hand;
+            Primary = false;
+        }
+
+        /// <summary>
+        /// The primary button is filled with the accent colour; the others sit on a dark fill.
+        /// </summary>
+        public bool Primary {
+            get { return primary; }
+            set {
+                primary = value;
+                BackColor = value ? Theme.Accent : Color.FromArgb(26, 50, 76);
+                ForeColor = value ? Theme.Background : Theme.Text;
+            }
+        }
+    }
+
+    public sealed class DarkComboBox : ComboBox {
+        public DarkComboBox() {
+            DropDownStyle = ComboBoxStyle.DropDownList;
+            FlatStyle = FlatStyle.Flat;
+            BackColor = Color.FromArgb(10, 25, 40);
+            ForeColor = Theme.Text;
+        }
+    }
+
+    public sealed class SurfaceCard : Panel {
+        private bool hero;
+
+        public SurfaceCard() { BackColor = Theme.Surface; DoubleBuffered = true; }
+
+        /// <summary>
+        /// The hero card is outlined in the accent colour.
+        /// </summary>
+        public bool Hero {
+            get { return hero; }
+            set { hero = value; Invalidate(); }
+        }
+
+        protected override void OnPaint(PaintEventArgs e) {
+            base.OnPaint(e);
+            using (var pen = new Pen(hero ? Theme.Accent : Color.FromArgb(30, 56, 84), hero ? 2F : 1F))
+                e.Graphics.DrawRectangle(pen, 1, 1, Width - 2, Height - 2);
+        }
+    }
+
+    public sealed class ToggleSwitch : CheckBox {
+        public ToggleSwitch() {
+            AutoSize = true;
+            FlatStyle = FlatStyle.Flat;
+            FlatAppearance.CheckedBackColor = Theme.Accent;
+            ForeColor = Theme.Text;
+            BackColor = Color.Transparent;
+            Cursor = Cursors.Hand;
         }
     }
 }
