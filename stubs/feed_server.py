@@ -5,13 +5,14 @@ an IP, against the certificate) and 404 for an unknown token. At start it makes 
 a certificate for localhost, and registers the CA with mono's trust store of the current user
 (cert-sync --user), so the client keeps its normal certificate validation.
 
-    python3 stubs/feed_server.py [--port 8443] [--feeds stubs/feeds]
+    python3 stubs/feed_server.py [--port 8443] [--feeds stubs/feeds] [--exit-with-stdin]
 """
-import argparse, http.server, os, re, ssl, subprocess, sys, tempfile
+import argparse, http.server, os, re, shutil, ssl, subprocess, sys, tempfile, threading
 
 parser = argparse.ArgumentParser()
 parser.add_argument("--port", type=int, default=8443, help="0 picks a free port")
 parser.add_argument("--feeds", default=os.path.join(os.path.dirname(os.path.abspath(__file__)), "feeds"))
+parser.add_argument("--exit-with-stdin", action="store_true", help="stop when standard input closes (tests)")
 args = parser.parse_args()
 
 work = tempfile.mkdtemp(prefix="lansavel-feeds-")
@@ -48,5 +49,8 @@ server = http.server.ThreadingHTTPServer(("127.0.0.1", args.port), Feeds)
 context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
 context.load_cert_chain(os.path.join(work, "server.pem"), os.path.join(work, "server.key"))
 server.socket = context.wrap_socket(server.socket, server_side=True)
+shutil.rmtree(work)
+if args.exit_with_stdin:
+    threading.Thread(target=lambda: (sys.stdin.read(), os._exit(0)), daemon=True).start()
 print("ready https://localhost:%d/" % server.server_address[1], flush=True)
 server.serve_forever()

@@ -17,14 +17,17 @@ namespace Lansavel.Tests {
     /// mono) at folders of this run, starts the subscription stub on them, and drives windows.
     /// </summary>
     static class Support {
-        static readonly string Root = Path.Combine(Path.GetTempPath(), "lansavel-tests-" + Process.GetCurrentProcess().Id);
+        static readonly string Root = Path.Combine(Path.GetTempPath(), "lansavel-tests");
         public static readonly string Config = Path.Combine(Root, "config");
         public static readonly string Data = Path.Combine(Root, "data");
         static readonly Lazy<string> server = new Lazy<string>(StartServer);
+        // Held for the whole run: collecting it would close the stub's standard input and stop it.
+        static Process stub;
 
         static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
 
         static Support() {
+            if (Directory.Exists(Root)) Directory.Delete(Root, true);
             var ui = new Thread(delegate () { foreach (var step in work.GetConsumingEnumerable()) step(); }) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
@@ -48,12 +51,10 @@ namespace Lansavel.Tests {
             File.Copy(Path.Combine(repo, "stubs", "feeds", "demo.json"), Path.Combine(feeds, "demo.json"), true);
             File.WriteAllText(Path.Combine(feeds, "broken.json"), "{\"expires\": \"2030-01-01T00:00:00Z\", \"nodes\": [");
             File.WriteAllText(Path.Combine(feeds, "empty.json"), "{\"expires\": \"2030-01-01T00:00:00Z\", \"nodes\": []}");
-            var stub = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(repo, "stubs", "feed_server.py") + "\" --port 0 --feeds \"" + feeds + "\"") {
-                UseShellExecute = false, RedirectStandardOutput = true
+            stub = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(repo, "stubs", "feed_server.py") + "\" --port 0 --exit-with-stdin --feeds \"" + feeds + "\"") {
+                // The stub stops when this process ends and its standard input closes.
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true
             });
-            AppDomain.CurrentDomain.ProcessExit += delegate {
-                try { stub.Kill(); stub.WaitForExit(2000); Directory.Delete(Root, true); } catch (Exception) { }
-            };
             var ready = stub.StandardOutput.ReadLine();
             if (ready == null || !ready.StartsWith("ready ")) throw new InvalidOperationException("The feed stub did not start.");
             return ready.Substring(6);
