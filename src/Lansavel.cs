@@ -407,7 +407,7 @@ namespace Lansavel
         public void Stop()
         {
             Attempt attempt;
-            lock (stateLock) { attempt = current; current = null; }
+            lock (stateLock) { attempt = current; current = null; feed = null; }
             CloseAttempt(attempt);
         }
 

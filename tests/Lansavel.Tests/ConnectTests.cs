@@ -55,6 +55,8 @@ namespace Lansavel.Tests {
             session.Stop();
             Assert.True(cores[0].Disposed);
             Assert.Null(session.ExitIp);
+            // A stopped session no longer reports the expiry of the feed it was connected with.
+            Assert.False(session.StopIfExpired(expires));
 
             await session.Connect("xray.exe", FeedUntil(expires), node);
             Assert.False(session.StopIfExpired(expires.AddMinutes(-1)));
