@@ -42,7 +42,7 @@ public sealed class FullTunnelProcess : IProxyCore, IDisposable {
         return Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(xrayExecutable))), "tun", "sing-box.exe");
     }
     public static void VerifyInstallation(string xrayExecutable) {
-        VerifyHash(xrayExecutable, "15c2d007954ac53ba69b80ec91242786b3c0b71d52649165b4ca1d5cc96ef8f1");
+        VerifyHash(xrayExecutable, CoreProcess.ExpectedHash);
         VerifyHash(TunnelExecutable(xrayExecutable), ExpectedTunnelHash);
     }
     internal static NamedPipeServerStream CreateConfigPipe(out string path) {
