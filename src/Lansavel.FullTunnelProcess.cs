@@ -130,13 +130,13 @@ public sealed class FullTunnelProcess : IProxyCore, IDisposable {
                 // readiness loop finds the adapter by this exact name.
                 InterfaceName = "Lansavel-" + Guid.NewGuid().ToString("N").Substring(0, 12);
                 config = FullTunnelConfig.Create(node, inner.Port, InterfaceName, routing);
-                string standard = TunnelExecutable(executable);
+                string tunnelExecutable = TunnelExecutable(executable);
                 bridge = new Process();
-                bridge.StartInfo = new ProcessStartInfo(standard,
+                bridge.StartInfo = new ProcessStartInfo(tunnelExecutable,
                     "run -c " + pipePath) {
                     UseShellExecute=false, CreateNoWindow=true,
                     RedirectStandardOutput=true, RedirectStandardError=true,
-                    WorkingDirectory=Path.GetDirectoryName(standard)
+                    WorkingDirectory=Path.GetDirectoryName(tunnelExecutable)
                 };
                 // The job is attached right after Start so the child is tied to it as early as
                 // possible.
@@ -184,8 +184,8 @@ public sealed class FullTunnelProcess : IProxyCore, IDisposable {
         if (address.Address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || address.IPv4Mask == null) return false;
         byte[] local = address.Address.GetAddressBytes();
         byte[] mask = address.IPv4Mask.GetAddressBytes();
-        byte[] range = new byte[] {172,31,253,1};
-        for (int i=0;i<4;i++) if ((local[i] & mask[i]) != (range[i] & mask[i])) return false;
+        byte[] tunnel = new byte[] {172,31,253,1};
+        for (int i=0;i<4;i++) if ((local[i] & mask[i]) != (tunnel[i] & mask[i])) return false;
         return true;
     }
     void ThrowIfStopped() { if (disposed) throw new ObjectDisposedException("FullTunnelProcess"); }

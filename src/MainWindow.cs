@@ -336,9 +336,9 @@ namespace Lansavel {
         /// through the tunnel, and the connection is refused.
         /// </summary>
         internal static async Task<string> VerifySystemTunnel(int port, CancellationToken token) {
-            var before = await SocksProbe.ExitAddress(port, token);
+            var proxied = await SocksProbe.ExitAddress(port, token);
             var system = await FullTunnelProcess.SystemExitAddress(token);
-            if (system != before) throw new SafeError("Полный туннель не подтверждён: адрес выхода не совпал. Подключение остановлено.", "tun_exit_mismatch");
+            if (system != proxied) throw new SafeError("Полный туннель не подтверждён: адрес выхода не совпал. Подключение остановлено.", "tun_exit_mismatch");
             return system;
         }
 
@@ -505,7 +505,7 @@ namespace Lansavel {
             // Copying the proxy waits for ExitIp, so the address is offered only after the exit
             // check has passed.
             copyProxy.Enabled = !value && running && (preview || session.ExitIp != null);
-            fullTunnel.Enabled = !value && !running; foreach (var catalog in serviceSwitches.Values) catalog.Enabled = fullTunnel.Enabled;
+            fullTunnel.Enabled = !value && !running; foreach (var toggle in serviceSwitches.Values) toggle.Enabled = fullTunnel.Enabled;
             UpdateMode(); UpdateVisualState();
         }
 
