@@ -278,7 +278,7 @@ namespace Lansavel
                     int length;
                     // Each chunk-size line is hex. Chunks above 128 characters are rejected
                     // because the body should be a single address.
-                    if (lineEnd < 0 || !int.TryParse(body.Substring(position, lineEnd - position), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out length) || length < 0 || length > 128)
+                    if (lineEnd < 0 || !int.TryParse(body.Substring(position, lineEnd - position), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out length) || length < 0 || length > 128)
                         throw new SafeError("Неверный ответ HTTPS-проверки.");
                     position = lineEnd + 2;
                     if (length == 0) break;
