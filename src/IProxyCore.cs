@@ -15,7 +15,7 @@ namespace Lansavel
         bool Running { get; }
 
         /// <summary>
-        /// Get the proxy perform port.
+        /// Get the local SOCKS port of the proxy.
         /// </summary>
         int Port { get; }
 

@@ -408,8 +408,8 @@ namespace Lansavel {
             long writeTicket;
             Stop("Загрузка подписки…"); feed = null; nodes.Items.Clear(); expiry.Text = "Подписка не загружена"; ControlsBusy(true);
             generation = this.generation;
-            // The ticket is taken before the network fetch. Stop and CancelPending presumably make
-            // older tickets invalid, so a save that finishes after cancellation does not write an
+            // The ticket is taken before the network fetch. Stop, through CancelPending, makes older
+            // tickets invalid, so a save that finishes after cancellation does not write an
             // outdated link.
             writeTicket = accessStore.Ticket();
             try {
